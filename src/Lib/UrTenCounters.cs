@@ -1,0 +1,8 @@
+namespace ZensaRio
+{
+    public sealed class UrTenCounters
+    {
+        public int counter = 0;
+        public int lines = 0;
+    }
+}
