@@ -100,5 +100,79 @@ namespace ZensaRio.Tests
             Assert.Equal(0, jQuery.Select("#UrTenGame").Length);
         }
         #endregion
+
+        #region tile and share
+        [Fact]
+        public void CreateTilePostsTheListAndShowsTheTile()
+        {
+            Fill();
+            Do("click #CreateUrTenTile");
+            string tile = Directory.GetFiles(Path.Combine(_server.DataFolder, "images", "tiles"), "*.jpg").Single();
+            Assert.Equal("\u2665 Ten Million True \u2665\r\nMy good things\r\n1. Warm bread\r\n-- Ann", File.ReadAllText(tile + ".txt"));
+            Assert.Contains("/images/tiles/" + Path.GetFileName(tile) + "?_=", Do("show #UrTenTileImg"));
+            Assert.True(Visible("#UrTenTile>#UrTenShare"));
+            Assert.Equal("update list", jQuery.Select("#CreateUrTenTile .btn-face").GetHtml());
+        }
+
+        [Fact]
+        public void CreateTileWithoutTitleFocusesTheTitle()
+        {
+            Load("urten.html");
+            Do("click textarea.UrTenItem");
+            Do("click #CreateUrTenTile");
+            Assert.Contains("UrTenTitle", Do("show :focus"));
+            Assert.False(Directory.Exists(Path.Combine(_server.DataFolder, "images")));
+        }
+
+        [Fact]
+        public void ShareByEmailSendsTheTileAndCongratulates()
+        {
+            Fill();
+            Do("click #CreateUrTenTile");
+            Do("click #ShareToEmail");
+            Do("type #email bob@example.com");
+            Do("click #UrTenShareBtn");
+            Assert.Contains("email sent to bob@example.com", Do("show .UrTenEmailSent"));
+            Assert.False(jQuery.Select("#ShareToEmail").Is(":checked"));
+            Assert.True(Visible("#UrTenCongratPopup"));
+            Assert.Contains("<b>1</b> lists shared", Do("show .UrTenCounter"));
+            string mail = File.ReadAllText(Directory.GetFiles(Path.Combine(_server.DataFolder, "outbox")).Single());
+            Assert.Matches("^To: bob@example.com\r\nFrom: noreply@example.com\r\nSubject: An Ur Ten list for you\r\n[\\s\\S]*/images/tiles/\\d+\\.jpg'", mail);
+        }
+
+        [Fact]
+        public void ShareOnFacebookCongratulatesWhenTheUploadPageSaysDone()
+        {
+            Fill();
+            Do("click #CreateUrTenTile");
+            Do("run ZensaRio.UrTenGame.FbShareDone(false)");
+            Assert.False(Visible("#UrTenCongratPopup"));
+            Do("click #ShareOnFacebook");
+            Do("click #UrTenShareBtn");
+            Assert.True(Visible("#UrTenCongratPopup"));
+            Assert.Contains("<b>1</b> lists shared", Do("show .UrTenCounter"));
+            Assert.Matches("^\\d+\\.jpg\n$", File.ReadAllText(Path.Combine(_server.DataFolder, "facebook.log")));
+        }
+
+        [Fact]
+        public void ShareRefusesWhatItCannotSend()
+        {
+            Fill();
+            Do("click #CreateUrTenTile");
+            Do("click #UrTenShareBtn");
+            Assert.Contains("please choose a share method", Do("show .UrTenShareMsg"));
+            Do("click #ShareToEmail");
+            Assert.Equal("", Do("show .UrTenShareMsg"));
+            Do("type #email bob@example");
+            Do("click #UrTenShareBtn");
+            Assert.Contains("please supply a valid email address", Do("show .UrTenEmailInvalid"));
+            _server.Stop();
+            Do("type #email bob@example.com");
+            Do("click #UrTenShareBtn");
+            Assert.Contains("error sending mail to bob@example.com", Do("show .UrTenEmailError"));
+            Assert.Equal("", Do("show .UrTenEmailSent"));
+            Assert.True(jQuery.Select("#ShareToEmail").Is(":checked"));
+        }
+        #endregion
     }
 }
