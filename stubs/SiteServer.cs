@@ -78,8 +78,9 @@ namespace System.Html
                         if (File.Exists(file)) reply = File.ReadAllBytes(file);
                         break;
                 }
+                c.Response.KeepAlive = false;
                 c.Response.StatusCode = reply != null ? 200 : path.EndsWith(".php") ? 400 : 404;
-                c.Response.Close(reply ?? new byte[0], false);
+                c.Response.Close(reply ?? new byte[0], true);
             }
         }
     }
