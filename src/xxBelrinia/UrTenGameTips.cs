@@ -126,9 +126,9 @@ td.tdNormal {
 
         private void ShowRandomTip() {
             var ti = Formulas.RandomOf(_tips.Count - 1);
-            if (_seen[ti]) {
+            if (_seen.GetValueOrDefault(ti)) {
                 var c = 0;
-                while (_seen[c] && c < _tips.Count) c += 1;
+                while (_seen.GetValueOrDefault(c) && c < _tips.Count) c += 1;
                 if (c == _tips.Count) {
                     _seen.Clear();
                     ti = Formulas.RandomOf(_tips.Count - 1);
