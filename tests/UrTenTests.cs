@@ -22,6 +22,7 @@ namespace ZensaRio.Tests
         public void Dispose()
         {
             _server.Stop();
+            Directory.Delete(_server.DataFolder, true);
         }
 
         private static string Do(string command) { return Window.Do(command); }
@@ -172,6 +173,176 @@ namespace ZensaRio.Tests
             Assert.Contains("error sending mail to bob@example.com", Do("show .UrTenEmailError"));
             Assert.Equal("", Do("show .UrTenEmailSent"));
             Assert.True(jQuery.Select("#ShareToEmail").Is(":checked"));
+        }
+        #endregion
+
+        #region page widgets
+        [Fact]
+        public void CountersShowTheSiteCountOnce()
+        {
+            File.WriteAllText(Path.Combine(_server.DataFolder, "count-lines"), "7");
+            Load("index.html");
+            Assert.Contains("<b>7</b> lines of appreciation written", Do("show span.UrTenCounter"));
+            Assert.Contains("<b>0</b> lists shared", Do("show span.UrTenCounter"));
+            Do("run ZensaRio.UrTenGame.Init({\"type\": \"shares\"})");
+            Assert.Single(_out.ToString().Split("Created share counter").Skip(1));
+        }
+
+        [Fact]
+        public void ShowTileReplacesOnlyAnElementThatIsThere()
+        {
+            Load("urten.html");
+            Assert.Equal("<div id=\"UrTenTile\" style=\"display:none;text-align:center\"><div id=\"UrTenTileTitle\">Your Ur Ten tile</div><img id=\"UrTenTileImg\"></div>", Do("show #UrTenTile"));
+            Assert.Equal("update list", jQuery.Select("#CreateUrTenTile .btn-face").GetDataValue("altFace"));
+            string page = Do("show body");
+            Do("run ZensaRio.UrTenGame.Init({\"type\": \"show-tile\", \"id\": \"Nope\"})");
+            Do("run ZensaRio.UrTenGame.Init({\"type\": \"show-tile\"})");
+            Assert.Equal(page, Do("show body"));
+        }
+
+        [Fact]
+        public void FacebookPictureShowsOnlyForASignedInUser()
+        {
+            Environment.SetEnvironmentVariable("FB_USER_ID", "4242");
+            Load("urten.html");
+            Do("wait 5");
+            Assert.Equal("<span class=\"UrTenFacebookPicture\"><img src=\"https://graph.facebook.com/4242/picture\"></span>", Do("show span.UrTenFacebookPicture"));
+            Environment.SetEnvironmentVariable("FB_USER_ID", null);
+            Load("urten.html");
+            Do("wait 5");
+            Assert.Equal(1, jQuery.Select("#UrTenPicture").Length);
+        }
+
+        [Fact]
+        public void UnknownTypeIsReported()
+        {
+            Load("urten.html");
+            Do("run ZensaRio.UrTenGame.Init({\"type\": \"bogus\"})");
+            Assert.Contains("error: [bogus] is not a valid UrTenGame type", _out.ToString());
+        }
+
+        [Fact]
+        public void ExampleShowsOneListAtRandom()
+        {
+            Load("urten.html");
+            string all = jQuery.Select("#UrTenExample").GetHtml();
+            for (int i = 0; i < 2; i++)
+            {
+                Do("click div[data-action=UrTenExample]");
+                string shown = jQuery.Select("#UrTenExample").GetHtml();
+                Assert.True(Visible("#UrTenExample"));
+                Assert.Contains("\n" + shown + "\n", all);
+            }
+        }
+
+        [Fact]
+        public void GoHomeVeilsThePageAndLoadsTheSiteRoot()
+        {
+            Load("urten.html");
+            Do("click div[data-action=GoHome]");
+            Assert.Contains("navigate: " + _server.Url.TrimEnd('/') + "\n", _out.ToString().Replace("\r", ""));
+            Assert.Equal(2, jQuery.Select("span.UrTenCounter").Length);
+        }
+
+        [Fact]
+        public void TileWrapWrapsLongLinesAndDropsBlankOnes()
+        {
+            Load("urten.html");
+            Assert.Equal("one two three four five six seven eight nine ten eleven \r\n    twelve thirteen\r\nlast\r\n",
+                Do("run ZensaRio.UrTenGame.TileWrap(\"one two three four five six seven eight nine ten eleven twelve thirteen\\r\\n\\n\\nlast\")"));
+        }
+
+        [Fact]
+        public void ShiftClickOnTheCaptionFillsATestList()
+        {
+            Load("urten.html");
+            Do("click span.UrTenTitle");
+            Assert.Equal("", Value("#UrTenTitle"));
+            Do("click span.UrTenTitle shift");
+            Assert.StartsWith("Test subject [", Value("#UrTenTitle"));
+            Assert.Equal("William Jefferson Clinton", Value("#UrTenSig"));
+            Assert.Equal("Test line 5\r\nanother line...", jQuery.Select("textarea.UrTenItem").Last().GetValue());
+            Do("click #CreateUrTenTile");
+            Assert.StartsWith("Test_", Path.GetFileName(Directory.GetFiles(Path.Combine(_server.DataFolder, "images", "tiles"), "*.jpg").Single()));
+        }
+        #endregion
+
+        #region game tips
+        private string Tip()
+        {
+            return jQuery.Select("body>div.UrTenTipBubble").Last().Is(":visible") ? jQuery.Select("body>div.UrTenTipBubble td.second").Last().GetHtml() : null;
+        }
+
+        [Fact]
+        public void TipAppearsOnAnEmptyLineLeftIdle()
+        {
+            Load("urten.html");
+            Do("type #UrTenTitle My good things");
+            Do("type li:nth-child(2)>textarea ");
+            Do("wait 6900");
+            Assert.Null(Tip());
+            Do("wait 200");
+            Assert.Contains("<td class=\"tdNormal first\">Stuck?</td>", Do("show div.UrTenTipBubble"));
+            Assert.NotNull(Tip());
+            Do("wait 6400");
+            Assert.Null(Tip());
+        }
+
+        [Fact]
+        public void NoTipOnAWrittenLineNorWhileTheFinalTipShows()
+        {
+            Load("urten.html");
+            Do("type #UrTenTitle My good things");
+            Do("type li:nth-child(2)>textarea Warm bread");
+            Do("wait 8000");
+            Assert.Null(Tip());
+            Do("click textarea.UrTenItem");
+            Do("wait 8000");
+            Assert.Null(Tip());
+            Do("click #UrTenFinalTip");
+            Do("wait 6900");
+            Assert.Null(Tip());
+            Do("wait 200");
+            Assert.NotNull(Tip());
+        }
+
+        [Fact]
+        public void EveryTipShowsOnceBeforeAnyRepeats()
+        {
+            Load("urten.html");
+            Do("type #UrTenTitle My good things");
+            Do("click li:nth-child(2)>textarea");
+            string[] tips = new string[5];
+            for (int i = 0; i < 5; i++)
+            {
+                Do("wait 300");
+                tips[i] = Tip();
+                Do("wait 13000");
+            }
+            Assert.Equal(5, tips.Distinct().Count(t => t != null));
+        }
+        #endregion
+
+        #region placemat
+        [Fact]
+        public void PlacematGetsTextareasAndAnInstructionExpander()
+        {
+            Load("placemat.html");
+            Assert.Equal("<textarea wrap=\"off\" style=\"width:420px;height:650px\"></textarea>", jQuery.Select("#placemat-left").GetHtml());
+            Assert.False(Visible("#instructions>#instruction-content"));
+            Do("click #instructions>b");
+            Assert.True(Visible("#instruction-content"));
+            Assert.Contains("[-] ", jQuery.Select("#instructions>b").GetHtml());
+            Do("click #instructions>b");
+            Assert.False(Visible("#instruction-content"));
+        }
+
+        [Fact]
+        public void AdminPageIsLeftAlone()
+        {
+            Load("placemat.html", "var userSettings = {\"url\": \"/wp-admin/\"};");
+            Assert.Equal(0, jQuery.Select("textarea").Length);
+            Assert.True(Visible("#instruction-content"));
         }
         #endregion
     }
