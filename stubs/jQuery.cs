@@ -159,7 +159,7 @@ namespace jQueryApi
             bool loaded;
             try { loaded = Window.Send("GET", url.AbsoluteUri, null).IsSuccessStatusCode; }
             catch (HttpRequestException) { loaded = false; }
-            Window.SetTimeout(delegate { new jQueryObject(new[] { img }).Trigger(loaded ? "load" : "error", 0, false); }, 0);
+            Window.SetTimeout(delegate { Fire(img, loaded ? "load" : "error", 0, false); }, 0);
         }
 
         public jQueryObject Data(string key, object value) { Elements.ForEach(e => Datas.GetValue(e, k => new Dictionary())[key] = value); return this; }
@@ -269,7 +269,7 @@ namespace jQueryApi
             IHtmlElement e = Elements.FirstOrDefault() as IHtmlElement;
             if (e != null && e != old)
             {
-                if (old != null) new jQueryObject(new[] { old }).Trigger("focusout", 0, false);
+                if (old != null) Fire(old, "focusout", 0, false);
                 e.DoFocus();
                 First().Trigger("focus", 0, false).Trigger("focusin", 0, false);
             }
@@ -294,10 +294,11 @@ namespace jQueryApi
         {
             IElement e = Elements[0];
             IHtmlInputElement box = e as IHtmlInputElement;
+            bool toggles = box != null && box.Type == "checkbox";
             if (e is IHtmlTextAreaElement || box != null && box.Type == "text") Focus();
             Fire(e, "mouseup", 0, shift);
-            if (box != null && box.Type == "checkbox") box.IsChecked = !box.IsChecked;
-            if (Fire(e, "click", 0, shift).Prevented && box != null && box.Type == "checkbox") box.IsChecked = !box.IsChecked;
+            if (toggles) box.IsChecked = !box.IsChecked;
+            if (Fire(e, "click", 0, shift).Prevented && toggles) box.IsChecked = !box.IsChecked;
         }
         #endregion
     }
