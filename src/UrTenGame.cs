@@ -20,7 +20,7 @@ namespace ZensaRio
         private static string ImageName           { get { return (IsTest ? "Test_" : "") + BaseImageName; } }
         private static string CaptionText         { get { return "♥ Ten Million True ♥"; } }
         private static string TitleText           { get { return jQuery.Select("input.UrTenTitle").GetValue().Trim(); } }
-        private static string SigText             { get { string t = jQuery.Select("#UrTenSig").GetValue().Trim(); return string.IsNullOrEmpty(t) ? "" : "-- " + jQuery.Select("#UrTenSig").GetValue().Trim(); } }
+        private static string SigText             { get { string t = jQuery.Select("#UrTenSig").GetValue().Trim(); return string.IsNullOrEmpty(t) ? "" : "-- " + t; } }
 
         private static string AllText
         {
@@ -487,7 +487,7 @@ div.FullRoundedPageArea {
                 case "shares":
                     if (_shareCounter == null)
                     {
-                        _shareCounter= new Counter ((Dictionary)(object)opts);
+                        _shareCounter= new Counter (opts);
                         jQuery.Select (".ShareCounter").ReplaceWith (_shareCounter.Element);
                         Inform.Debug ("Created share counter");
                     }
@@ -495,7 +495,7 @@ div.FullRoundedPageArea {
                 case "lines":
                     if (_lineCounter == null)
                     {
-                        _lineCounter= new Counter ((Dictionary)(object)opts);
+                        _lineCounter= new Counter (opts);
                         jQuery.Select (".LineCounter").ReplaceWith (_lineCounter.Element);
                     }
                     break;
@@ -766,8 +766,7 @@ div.FullRoundedPageArea {
                 _urTenExampleItems= new Transcribe (ud.Opts.content).Paragraphs ();
             }
 
-            string x= _urTenExampleItems[Formulas.RandomOf (_urTenExampleItems.Count - 1) ];
-            ud.Opts.content= x;
+            ud.Opts.content= _urTenExampleItems[Formulas.RandomOf (_urTenExampleItems.Count - 1) ];
             ud.Display();
         }
 

@@ -98,7 +98,6 @@ td.tdNormal {
 
         public UrTenGameTips(WpOptions opts) {
             _seen = new Dictionary<int, bool>();
-            _tips = new List<string>();
             Opts = opts;
             Css.AddStyleOnce(typeof(UrTenGameTips).Name, ClassCss);
             _tips = new Transcribe(Opts.content).Lines();

@@ -12,7 +12,7 @@ namespace ZensaRio
 
         static PlacematProcess()
         {
-            if (Type.HasField((object)Window.Self, "userSettings")) return;
+            if (Type.HasField(Window.Self, "userSettings")) return;
 
             Inform.Debug("PlacematProcess loaded");
 
