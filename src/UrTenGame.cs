@@ -560,10 +560,10 @@ div.FullRoundedPageArea {
                     shr.FadeIn (600);
                     DomElement.ScrollInViewAw (Await.AsyncAw, shr, 80);
 
-                    var ck1= jQuery.Select ("#ShareToEmail");
-                    ck1.MouseUp (delegate (jQueryEvent e3)
+                    var emailCk= jQuery.Select ("#ShareToEmail");
+                    emailCk.MouseUp (delegate (jQueryEvent e3)
                     {
-                        if (ck1.Is (":checked"))
+                        if (emailCk.Is (":checked"))
                         {
                             jQuery.Select ("div.UrTenEmailInvalid").Remove();
                         }
@@ -573,10 +573,10 @@ div.FullRoundedPageArea {
                         }
                     } );
 
-                    var ck2= jQuery.Select ("#ShareOnFacebook");
-                    ck2.MouseUp (delegate (jQueryEvent e3)
+                    var fbCk= jQuery.Select ("#ShareOnFacebook");
+                    fbCk.MouseUp (delegate (jQueryEvent e3)
                     {
-                        if (! ck2.Is (":checked"))
+                        if (! fbCk.Is (":checked"))
                         {
                             jQuery.Select ("div.UrTenShareMsg").Remove();
                         }
@@ -677,7 +677,7 @@ div.FullRoundedPageArea {
 
         [PreserveCase]
         [PreserveName]
-        public static void Share (Dollop fb)
+        public static void Share (Dollop btn)
         {
             bool shd= false;
             _shareOnFb= jQuery.Select ("#ShareOnFacebook").Is (":checked");
@@ -742,10 +742,10 @@ div.FullRoundedPageArea {
 
         [PreserveCase]
         [PreserveName]
-        public static void FbShareDone (bool ic)
+        public static void FbShareDone (bool shared)
         {
-            Inform.Debug ("Share to facebook = {0}", ic);
-            if (ic || _emailWasShared)
+            Inform.Debug ("Share to facebook = {0}", shared);
+            if (shared || _emailWasShared)
             {
                 Congrat();
             }
@@ -758,16 +758,16 @@ div.FullRoundedPageArea {
             DomElement.ScrollToPosAw (Await.AsyncAw, 0);
         }
 
-        public static void UrTenExample (Dollop fb)
+        public static void UrTenExample (Dollop btn)
         {
-            Popup ud = (Popup)GetDollop (jQuery.Select ("#UrTenExample"));
+            Popup example = (Popup)GetDollop (jQuery.Select ("#UrTenExample"));
             if (_urTenExampleItems == null)
             {
-                _urTenExampleItems= new Transcribe (ud.Opts.content).Paragraphs ();
+                _urTenExampleItems= new Transcribe (example.Opts.content).Paragraphs ();
             }
 
-            ud.Opts.content= _urTenExampleItems[Formulas.RandomOf (_urTenExampleItems.Count - 1) ];
-            ud.Display();
+            example.Opts.content= _urTenExampleItems[Formulas.RandomOf (_urTenExampleItems.Count - 1) ];
+            example.Display();
         }
 
         public static void FbPostToFeed()
@@ -820,7 +820,7 @@ div.FullRoundedPageArea {
         }
         #endregion
 
-        public static void GoHome (Dollop dd)
+        public static void GoHome (Dollop btn)
         {
             Cluster.Hider (true);
             Window.Location.Href = Window.Location.Protocol + "//" + Window.Location.HostnameAndPort;

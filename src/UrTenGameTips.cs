@@ -73,7 +73,7 @@ td.tdNormal {
 }
         ";
 
-        private const string _bubble1 = @"
+        private const string Bubble = @"
 <div style='position:absolute;width:100%;height:100%;border:1px none blue'>
 <svg style='position:absolute;top:0;left:0;' xmlns=""http://www.w3.org/2000/svg"">
  <!-- Created with SVG-edit - http://svg-edit.googlecode.com/ -->
@@ -107,8 +107,8 @@ td.tdNormal {
             Window.SetInterval(IdleLoop, 100);
         }
 
-        public static void Active(bool ic) {
-            _inactive = !ic;
+        public static void Active(bool active) {
+            _inactive = !active;
         }
 
         private void IdleLoop() {
@@ -152,7 +152,7 @@ td.tdNormal {
             Element = jQuery.FromHtml("<div class='UrTenTipBubble'/>");
             Element.AppendTo(Document.Body).CSS(new Dictionary(
                 "position", "absolute")).FadeIn(300,QueueClose).
-            Html(_bubble1 + 
+            Html(Bubble + 
                 string.Format("<table><tbody>"+
                 "<td class='tdNormal first'>{0}</td>" +
                 "<td class='tdNormal second'>{1}</td>" +
